@@ -12,7 +12,6 @@ using System.Text.Json;
 using Microsoft.Data.SqlClient;
 using Microsoft.Win32;
 using SkiaSharp;
-using ElveNo.Properties;
 
 internal class Program
 {

@@ -1,8 +1,6 @@
 namespace Nexus;
 
 using System.ComponentModel;
-using ElveNo.Nexus.Properties;
-using ElveNo.Properties;
 
 public class WaitForm : Form
 {
@@ -25,7 +23,7 @@ public class WaitForm : Form
     {
         ComponentResourceManager componentResourceManager = new ComponentResourceManager(typeof(WaitForm));
         this.pictureBox1 = new PictureBox();
-        this.pictureBox1.BeginInit();
+        ((ISupportInitialize)this.pictureBox1).BeginInit();
         this.SuspendLayout();
         this.pictureBox1.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
         this.pictureBox1.BackColor = Color.Transparent;
@@ -56,7 +54,7 @@ public class WaitForm : Form
         this.StartPosition = FormStartPosition.CenterScreen;
         this.Text = "WaitForm";
         this.TransparencyKey = Color.Black;
-        this.pictureBox1.EndInit();
+        ((ISupportInitialize)this.pictureBox1).EndInit();
         this.ResumeLayout(false);
         this.PerformLayout();
     }

@@ -1,0 +1,6 @@
+namespace Nexus.Storage
+{
+	internal interface ITypedSource<T>
+	{
+	}
+}

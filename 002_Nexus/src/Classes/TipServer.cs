@@ -1,0 +1,8 @@
+namespace Nexus.Classes;
+
+internal enum TipServer
+{
+    Principal,
+    Optional,
+    ServConta
+}
