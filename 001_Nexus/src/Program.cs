@@ -413,8 +413,8 @@ namespace Nexus
                     command.CommandType = CommandType.Text;
                     command.CommandText = "select cast(serverproperty('ProductVersion') as nvarchar(max))";
 
-                    int? versSQL = command.ExecuteScalar() as int?;
-                    if (versSQL == null || versSQL < 22000000)
+                    int? versSQL = int.TryParse((command.ExecuteScalar() as string)?.Split('.')[0], out int vers) ? vers : null;
+                    if (versSQL == null || versSQL < 16)
                     {
                         throw new Exception($"Stabilire conexiune imposibila\nVersiunea instantei SQL Server este: {versSQL}, si trebuie sa fie 2022 sau mai mare!");
                     }
