@@ -283,7 +283,7 @@ internal class Program
                 comm.CommandType = CommandType.Text;
                 comm.CommandText = "CREATE APPLICATION ROLE appframework WITH PASSWORD=@password";
                 comm.Parameters.Add(new SqlParameter("appframework", utiliz));
-                comm.Parameters.Add(new SqlParameter("appframewort", parola));
+                comm.Parameters.Add(new SqlParameter("password", parola));
                 comm.ExecuteNonQuery();
             }
             return true;
