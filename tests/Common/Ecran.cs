@@ -22,7 +22,7 @@ namespace Nexus.Tests
                 foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList())
                 {
                     mesaje.Add(f.Text + ": " + f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f));
-                    f.Close();
+                    f.DialogResult = DialogResult.OK;
                 }
             };
             timer.Start();

@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 
@@ -14,6 +16,8 @@ namespace Nexus.Tests
     internal sealed class Proces : IDisposable
     {
         private Process _proces;
+        private string[] _ferestreStraine;
+        private string _fereastra;
         private string _ultimulMesaj = string.Empty;
 
         public Proces()
@@ -31,6 +35,8 @@ namespace Nexus.Tests
 
         public void Porneste(string exe, string argumente = "", string intrare = "")
         {
+            // The windows that this process's forms left behind are not the program's
+            _ferestreStraine = Comanda("xdotool", "search --maxdepth 1 --name .").Split('\n');
             var start = new ProcessStartInfo("mono", $"\"{Path.Combine(Dosar, exe)}\" {argumente}")
             {
                 WorkingDirectory = Dosar,
@@ -54,25 +60,57 @@ namespace Nexus.Tests
                 {
                     _ultimulMesaj = text;
                     Comanda("xdotool", "key Return");
+                    Thread.Sleep(1500);
                     return text;
                 }
             }
             throw new TimeoutException("Nu a aparut niciun mesaj.");
         }
 
-        /// <summary>Waits for the window with this title, and for it to take the keyboard.</summary>
-        public void Fereastra(string titlu)
+        /// <summary>Waits for a window whose title matches and gives it the keyboard; gives the title.</summary>
+        public string Fereastra(string titlu)
         {
             for (var limita = DateTime.Now.AddSeconds(60); DateTime.Now < limita; Thread.Sleep(300))
             {
-                if (Comanda("xdotool", $"search --name \"^{titlu}$\"") != string.Empty)
+                foreach (var fereastra in Comanda("xdotool", $"search --maxdepth 1 --name \"{titlu}\"").Split('\n').Except(_ferestreStraine))
                 {
-                    Thread.Sleep(1500);
-                    return;
+                    var nume = fereastra == string.Empty ? string.Empty : Comanda("xdotool", "getwindowname " + fereastra);
+                    if (Regex.IsMatch(nume, titlu))
+                    {
+                        Thread.Sleep(1500);
+                        Comanda("xdotool", "windowfocus " + fereastra);
+                        Thread.Sleep(500);
+                        _fereastra = fereastra;
+                        return nume;
+                    }
                 }
             }
             throw new TimeoutException("Nu a aparut fereastra " + titlu);
         }
+
+        /// <summary>Logs in through the login dialog with this title: the user when given, then the password.</summary>
+        public void Autentificare(string dialog, string utilizator, string parola)
+        {
+            Fereastra("^" + dialog + "$");
+            if (utilizator != null)
+            {
+                Scrie(utilizator);
+                Taste("Tab");
+            }
+            Scrie(parola);
+            Taste("Return");
+        }
+
+        /// <summary>The text of the QR code on the screen, empty when there is none.</summary>
+        public string CodQR()
+        {
+            var imagine = Path.Combine(Dosar, "ecran.png");
+            Comanda("import", $"-window root \"{imagine}\"");
+            return Comanda("zbarimg", $"--raw -q \"{imagine}\"");
+        }
+
+        /// <summary>A click at this point of the last window waited for.</summary>
+        public void Clic(int x, int y) => Comanda("xdotool", $"mousemove --window {_fereastra} {x} {y} click 1");
 
         /// <summary>Keys pressed, xdotool's names.</summary>
         public void Taste(string taste) => Comanda("xdotool", "key --delay 100 " + taste);
