@@ -132,12 +132,22 @@ namespace Nexus.Tests
             return iesire.Trim();
         }
 
-        public void Dispose()
+        /// <summary>Stores in the stand-in databases a build of the main module or of a program ("001 modul 2.0.0.0").</summary>
+        public static void Stocheaza(string ce) => Assert.Equal(string.Empty, Comanda("bash", $"\"{Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/sqlserver/start")}\" {ce}"));
+
+        /// <summary>Ends the program if it still runs.</summary>
+        public void Opreste()
         {
             if (_proces is { HasExited: false })
             {
                 _proces.Kill();
+                _proces.WaitForExit();
             }
+        }
+
+        public void Dispose()
+        {
+            Opreste();
             Directory.Delete(Dosar, true);
         }
     }

@@ -1,0 +1,101 @@
+using System;
+using System.IO;
+using System.Reflection;
+using Microsoft.Win32;
+using Xunit;
+
+namespace Nexus.Tests
+{
+    /// <summary>Jobs 6, 7 and 10: the start checks, the main module read from the database, the errors.</summary>
+    public class PornireTests
+    {
+        /// <summary>What a login gives to the program, on its standard input as to a restarted instance.</summary>
+        private const string Logare = "{\"ServerLocal\":\"localhost\",\"ServerClient\":\"localhost\",\"Username\":\"ion\",\"Password\":\"ion\",\"IsServConta\":false,\"CodLimba\":\"EN\"}";
+
+        [Theory]
+        [InlineData("create table \"VersiuneBD\" (versiune int)", "drop table \"VersiuneBD\"", "Aceasta baza de date necesita actualizare!", "VerificareActualizare")]
+        [InlineData("alter database \"NEXUS\" set sqlserver.productversion = '15.0.2000.5'", "alter database \"NEXUS\" reset sqlserver.productversion", "Versiunea instantei SQL Server este: 15, si trebuie sa fie 2022 sau mai mare!", "VerificareVersiuneServer")]
+        [InlineData("delete from web_signaturesall", "insert into web_signaturesall values ('XxXDATEUTILIZATORXxX', 1)", "Aceasta baza de date necesita actualizare!", "VerificareSIDAdmin")]
+        public void VerificareEsuata_OprestePornirea_CuMesajSiRandInJurnal(string strica, string repara, string mesaj, string verificare)
+        {
+            Baza.Valoare(strica);
+            try
+            {
+                using var proces = new Proces();
+                proces.Porneste("Nexus.exe", intrare: Logare);
+
+                var afisat = proces.Mesaj();
+                Assert.Contains("A intervenit un eroare! Nexus", afisat);
+                Assert.Contains(mesaj, afisat);
+                Assert.Contains(verificare, afisat);
+                proces.Iesire();
+                var jurnal = File.ReadAllText(Path.Combine(proces.Dosar, "Erori", DateTime.Now.ToString("yyyy-MM-dd") + ".txt"));
+                Assert.Contains(mesaj, jurnal);
+                Assert.Contains(verificare, jurnal);
+            }
+            finally
+            {
+                Baza.Valoare(repara);
+            }
+        }
+
+        [Fact]
+        public void ModululPrincipal_DescarcatCandLipsesteSauDiferaDeCelDinBaza_SiCheileDeRegistru()
+        {
+            // Mono keeps the registry in files, written a while after a change and read once by this process
+            var chei = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".mono/registry/CurrentUser/software/nexus");
+            if (Directory.Exists(chei))
+            {
+                Directory.Delete(chei, true);
+            }
+            using var proces = new Proces();
+            var modul = Path.Combine(proces.Dosar, "fisier", "Nexus.MainForm.dll");
+
+            proces.Porneste("Nexus.exe", intrare: Logare);
+            Assert.Contains("MainForm 1.0.0.0 | ServerLocal=localhost | ServerClient=localhost | Utilizator=ion | Parola=ion | ParolaSA=<SA_PASSWORD> | IsServConta=False | IsSenior=False | CodLimba=EN | ResolveAssembly=True", proces.Fereastra(@"^MainForm .*\| ServerClient="));
+            for (var limita = DateTime.Now.AddSeconds(20); !File.Exists(Path.Combine(chei, "shell/open/command/values.xml")) && DateTime.Now < limita;)
+            {
+                System.Threading.Thread.Sleep(300);
+            }
+            Assert.Equal("Version Nexus", Registry.CurrentUser.OpenSubKey(@"SOFTWARE\nexus").GetValue(string.Empty));
+            Assert.Equal(Path.Combine(proces.Dosar, "Nexus") + ".exe \"%1\"", Registry.CurrentUser.OpenSubKey(@"SOFTWARE\nexus\shell\open\command").GetValue(string.Empty));
+            proces.Opreste();
+
+            var descarcat = File.GetLastWriteTimeUtc(modul);
+            proces.Porneste("Nexus.exe", intrare: Logare);
+            proces.Fereastra(@"^MainForm 1\.0\.0\.0 .*\| ServerClient=");
+            Assert.Equal(descarcat, File.GetLastWriteTimeUtc(modul));
+            proces.Opreste();
+
+            Proces.Stocheaza("001 modul 2.0.0.0");
+            try
+            {
+                proces.Porneste("Nexus.exe", intrare: Logare);
+                proces.Fereastra(@"^MainForm 2\.0\.0\.0 .*\| ServerClient=");
+                Assert.Equal(new Version(2, 0, 0, 0), AssemblyName.GetAssemblyName(modul).Version);
+            }
+            finally
+            {
+                Baza.Valoare("delete from dll where versiune = @p0", "2.0.0.0");
+            }
+        }
+
+        [Fact]
+        public void AltaBibliotecaNegasita_CautataLaFelInBaza()
+        {
+            var modul = Path.Combine(AppContext.BaseDirectory, "fisier", "Nexus.MainForm.dll");
+            File.Delete(modul);
+            var conexiune = typeof(Program).GetField("_assemblyResolverConnectionString", BindingFlags.NonPublic | BindingFlags.Static);
+            conexiune.SetValue(null, Program.GetConnectionString("localhost", "sa", Program.ParolaSA));
+            try
+            {
+                Assert.NotNull(Type.GetType("NexusWinUI.MainForm, Nexus.MainForm"));
+                Assert.True(File.Exists(modul));
+            }
+            finally
+            {
+                conexiune.SetValue(null, null);
+            }
+        }
+    }
+}
