@@ -278,7 +278,7 @@ namespace Nexus
                     using (Process process = new Process())
                     {
                         process.StartInfo.FileName = fileName;
-                        process.StartInfo.Arguments = $"{Environment.GetCommandLineArgs()}";
+                        process.StartInfo.Arguments = string.Join(" ", Environment.GetCommandLineArgs().Skip(1));
                         process.StartInfo.UseShellExecute = false;
                         process.StartInfo.RedirectStandardInput = true;
                         process.Start();

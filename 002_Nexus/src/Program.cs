@@ -209,7 +209,7 @@ internal class Program
                 DecompressFile(buffer, path);
                 using Process proc = new Process();
                 proc.StartInfo.FileName = path;
-                proc.StartInfo.Arguments = $"{Environment.GetCommandLineArgs()}";
+                proc.StartInfo.Arguments = string.Join(" ", Environment.GetCommandLineArgs().Skip(1));
                 proc.StartInfo.UseShellExecute = false;
                 proc.StartInfo.RedirectStandardInput = true;
                 proc.Start();
