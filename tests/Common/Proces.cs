@@ -132,17 +132,17 @@ namespace Nexus.Tests
             return iesire.Trim();
         }
 
-        /// <summary>Stores in the stand-in databases a build of the main module or of a program ("001 modul 2.0.0.0").</summary>
-        public static void Stocheaza(string ce) => Assert.Equal(string.Empty, Comanda("bash", $"\"{Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/sqlserver/start")}\" {ce}"));
+        /// <summary>The root of the repository.</summary>
+        public static readonly string Radacina = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
 
-        /// <summary>Ends the program if it still runs.</summary>
+        /// <summary>Stores in the stand-in databases a build of the main module or of a program ("001 modul 2.0.0.0").</summary>
+        public static void Stocheaza(string ce) => Assert.Equal(string.Empty, Comanda("bash", $"\"{Radacina}/stubs/sqlserver/start\" {ce}"));
+
+        /// <summary>Ends the program, and the instance it restarted, if they still run.</summary>
         public void Opreste()
         {
-            if (_proces is { HasExited: false })
-            {
-                _proces.Kill();
-                _proces.WaitForExit();
-            }
+            Comanda("pkill", $"-f {Dosar}/");
+            _proces?.WaitForExit();
         }
 
         public void Dispose()
