@@ -1,4 +1,8 @@
+using System;
+using System.IO;
+using System.Reflection;
 using Microsoft.Data.SqlClient;
+using Xunit;
 
 namespace Nexus.Tests
 {
@@ -19,6 +23,27 @@ namespace Nexus.Tests
                 comanda.Parameters.AddWithValue("@p" + i, valori[i]);
             }
             return comanda.ExecuteScalar();
+        }
+
+        /// <summary>
+        /// An assembly that the runtime can't find, in this process once Program has been given its server as Main
+        /// gives it: Program's resolver writes it from the database to this file beside the tests and loads it.
+        /// </summary>
+        public static void BibliotecaNegasita(string server, string tip, string fisier)
+        {
+            var modul = Path.Combine(AppContext.BaseDirectory, fisier);
+            File.Delete(modul);
+            var conexiune = typeof(Program).GetField("_assemblyResolverConnectionString", BindingFlags.NonPublic | BindingFlags.Static);
+            conexiune.SetValue(null, Program.GetConnectionString(server, "sa", Program.ParolaSA));
+            try
+            {
+                Assert.NotNull(Type.GetType(tip));
+                Assert.True(File.Exists(modul));
+            }
+            finally
+            {
+                conexiune.SetValue(null, null);
+            }
         }
 
         /// <summary>Gives sa the new password, connected with the one it has.</summary>

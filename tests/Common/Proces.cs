@@ -101,6 +101,16 @@ namespace Nexus.Tests
             Taste("Return");
         }
 
+        /// <summary>The OTP code typed again in the login dialog after a message: a click in its field, which Mono leaves.</summary>
+        public void CodOTP(string dialog, string cod)
+        {
+            Fereastra("^" + dialog + "$");
+            Clic(330, 226);
+            Taste("End" + string.Concat(Enumerable.Repeat(" BackSpace", 10)));
+            Scrie(cod);
+            Taste("Return");
+        }
+
         /// <summary>The text of the QR code on the screen, empty when there is none.</summary>
         public string CodQR()
         {

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using OtpNet;
 using Xunit;
 
@@ -90,11 +89,7 @@ namespace Nexus.Tests
                     proces.Scrie("000000");
                     proces.Taste("Return");
                     Assert.Contains("Nu am putut efectua conexiunea pentru utilizatorul \"sa\"", proces.Mesaj());
-                    proces.Fereastra("^" + Dialog + "$");
-                    proces.Clic(330, 226);
-                    proces.Taste("End" + string.Concat(Enumerable.Repeat(" BackSpace", 10)));
-                    proces.Scrie(new Totp(Base32Encoding.ToBytes(cheie)).ComputeTotp());
-                    proces.Taste("Return");
+                    proces.CodOTP(Dialog, new Totp(Base32Encoding.ToBytes(cheie)).ComputeTotp());
                     proces.Fereastra(@"^ElveNo .*\| ServerClient=");
                     Assert.Equal(cheie, Baza.Valoare("select cheie from NexusSetup where utilizator = @p0", "sa"));
                 }

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Reflection;
-using Microsoft.Win32;
 using Xunit;
 
 namespace Nexus.Tests
@@ -39,26 +38,15 @@ namespace Nexus.Tests
         [Fact]
         public void ModululPrincipal_DescarcatCandLipsesteSauDiferaDeCelDinBaza_SiCheileDeRegistru()
         {
-            // Mono keeps the registry in files, written a while after a change and read once by this process
-            var chei = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".mono/registry/CurrentUser/software");
-            foreach (var cheie in new[] { "microsoft/windows/currentversion/app paths/elveno", "classes/applications/elveno" })
-            {
-                if (Directory.Exists(Path.Combine(chei, cheie)))
-                {
-                    Directory.Delete(Path.Combine(chei, cheie), true);
-                }
-            }
+            Registru.Sterge(@"Software\Microsoft\Windows\CurrentVersion\App Paths\elveno");
+            Registru.Sterge(@"Software\Classes\Applications\elveno");
             using var proces = new Proces();
             var modul = Path.Combine(proces.Dosar, "Assemblies", "Nexus.dll.dll");
 
             proces.Porneste("ElveNo.exe", intrare: Logare);
             Assert.Contains(@"ElveNo 1.0.0.0 | ServerLocal=.\NEXUS | ServerClient=.\NEXUS | Utilizator=sa | Parola=<sa-password> | ParolaSA=<sa-password> | IsServConta=False | IsSenior=False | CodLimba=EN | ResolveAssembly=True", proces.Fereastra(@"^ElveNo .*\| ServerClient="));
-            for (var limita = DateTime.Now.AddSeconds(20); !File.Exists(Path.Combine(chei, "classes/applications/elveno/shell/open/command/values.xml")) && DateTime.Now < limita;)
-            {
-                System.Threading.Thread.Sleep(300);
-            }
-            Assert.Equal("ElveNo", Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\App Paths\elveno").GetValue(string.Empty));
-            Assert.Equal(Path.Combine(proces.Dosar, "ElveNo.exe") + " \"%1\"", Registry.CurrentUser.OpenSubKey(@"Software\Classes\Applications\elveno\shell\open\command").GetValue(string.Empty));
+            Assert.Equal("ElveNo", Registru.Valoare(@"Software\Microsoft\Windows\CurrentVersion\App Paths\elveno"));
+            Assert.Equal(Path.Combine(proces.Dosar, "ElveNo.exe") + " \"%1\"", Registru.Valoare(@"Software\Classes\Applications\elveno\shell\open\command"));
             proces.Opreste();
 
             var descarcat = File.GetLastWriteTimeUtc(modul);
@@ -81,21 +69,6 @@ namespace Nexus.Tests
         }
 
         [Fact]
-        public void AltaBibliotecaNegasita_CautataLaFelInBaza()
-        {
-            var modul = Path.Combine(AppContext.BaseDirectory, "Assemblies", "Nexus.dll.dll");
-            File.Delete(modul);
-            var conexiune = typeof(Program).GetField("_assemblyResolverConnectionString", BindingFlags.NonPublic | BindingFlags.Static);
-            conexiune.SetValue(null, Program.GetConnectionString(".\\NEXUS", "sa", Program.ParolaSA));
-            try
-            {
-                Assert.NotNull(Type.GetType("Nexus.ElveNo, Nexus.dll"));
-                Assert.True(File.Exists(modul));
-            }
-            finally
-            {
-                conexiune.SetValue(null, null);
-            }
-        }
+        public void AltaBibliotecaNegasita_CautataLaFelInBaza() => Baza.BibliotecaNegasita(".\\NEXUS", "Nexus.ElveNo, Nexus.dll", "Assemblies/Nexus.dll.dll");
     }
 }

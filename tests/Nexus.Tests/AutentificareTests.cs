@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using OtpNet;
 using Xunit;
 
@@ -109,11 +108,7 @@ namespace Nexus.Tests
                     proces.Scrie("000000");
                     proces.Taste("Return");
                     Assert.Contains("Autentificarea a eșuat, verificați user-ul ion și codul OTP.", proces.Mesaj());
-                    proces.Fereastra("^" + Dialog + "$");
-                    proces.Clic(330, 226);
-                    proces.Taste("End" + string.Concat(Enumerable.Repeat(" BackSpace", 10)));
-                    proces.Scrie(new Totp(Base32Encoding.ToBytes(cheie)).ComputeTotp());
-                    proces.Taste("Return");
+                    proces.CodOTP(Dialog, new Totp(Base32Encoding.ToBytes(cheie)).ComputeTotp());
                     proces.Fereastra(@"^MainForm .*\| ServerClient=");
                     Assert.Equal(cheie, Baza.Valoare("select dbo.wfUNCheieOTP(@p0)", "ion"));
                 }

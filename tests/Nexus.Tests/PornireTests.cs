@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Reflection;
-using Microsoft.Win32;
 using Xunit;
 
 namespace Nexus.Tests
@@ -42,23 +41,14 @@ namespace Nexus.Tests
         [Fact]
         public void ModululPrincipal_DescarcatCandLipsesteSauDiferaDeCelDinBaza_SiCheileDeRegistru()
         {
-            // Mono keeps the registry in files, written a while after a change and read once by this process
-            var chei = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".mono/registry/CurrentUser/software/nexus");
-            if (Directory.Exists(chei))
-            {
-                Directory.Delete(chei, true);
-            }
+            Registru.Sterge(@"SOFTWARE\nexus");
             using var proces = new Proces();
             var modul = Path.Combine(proces.Dosar, "fisier", "Nexus.MainForm.dll");
 
             proces.Porneste("Nexus.exe", intrare: Logare);
             Assert.Contains("MainForm 1.0.0.0 | ServerLocal=localhost | ServerClient=localhost | Utilizator=ion | Parola=ion | ParolaSA=<SA_PASSWORD> | IsServConta=False | IsSenior=False | CodLimba=EN | ResolveAssembly=True", proces.Fereastra(@"^MainForm .*\| ServerClient="));
-            for (var limita = DateTime.Now.AddSeconds(20); !File.Exists(Path.Combine(chei, "shell/open/command/values.xml")) && DateTime.Now < limita;)
-            {
-                System.Threading.Thread.Sleep(300);
-            }
-            Assert.Equal("Version Nexus", Registry.CurrentUser.OpenSubKey(@"SOFTWARE\nexus").GetValue(string.Empty));
-            Assert.Equal(Path.Combine(proces.Dosar, "Nexus") + ".exe \"%1\"", Registry.CurrentUser.OpenSubKey(@"SOFTWARE\nexus\shell\open\command").GetValue(string.Empty));
+            Assert.Equal("Version Nexus", Registru.Valoare(@"SOFTWARE\nexus"));
+            Assert.Equal(Path.Combine(proces.Dosar, "Nexus") + ".exe \"%1\"", Registru.Valoare(@"SOFTWARE\nexus\shell\open\command"));
             proces.Opreste();
 
             var descarcat = File.GetLastWriteTimeUtc(modul);
@@ -81,21 +71,6 @@ namespace Nexus.Tests
         }
 
         [Fact]
-        public void AltaBibliotecaNegasita_CautataLaFelInBaza()
-        {
-            var modul = Path.Combine(AppContext.BaseDirectory, "fisier", "Nexus.MainForm.dll");
-            File.Delete(modul);
-            var conexiune = typeof(Program).GetField("_assemblyResolverConnectionString", BindingFlags.NonPublic | BindingFlags.Static);
-            conexiune.SetValue(null, Program.GetConnectionString("localhost", "sa", Program.ParolaSA));
-            try
-            {
-                Assert.NotNull(Type.GetType("NexusWinUI.MainForm, Nexus.MainForm"));
-                Assert.True(File.Exists(modul));
-            }
-            finally
-            {
-                conexiune.SetValue(null, null);
-            }
-        }
+        public void AltaBibliotecaNegasita_CautataLaFelInBaza() => Baza.BibliotecaNegasita("localhost", "NexusWinUI.MainForm, Nexus.MainForm", "fisier/Nexus.MainForm.dll");
     }
 }
