@@ -88,7 +88,7 @@ namespace Microsoft.Data.SqlClient
         public void Dispose() => _command.Dispose();
 
         /// <summary>TOP n, [name], exec P a, b (or P alone) and nvarchar(max) in PostgreSQL's words.</summary>
-        internal static string PostgreSql(string sql)
+        private static string PostgreSql(string sql)
         {
             sql = Regex.Replace(sql, @"\[(\w+)\]", "$1");
             sql = Regex.Replace(sql, @"nvarchar\s*\(\s*max\s*\)", "text", RegexOptions.IgnoreCase);
