@@ -240,7 +240,7 @@ namespace Nexus
                     MessageBox.Show("Parolă invalidă.", "Eroare autentificare", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     return;
                 }
-                if (txtUtilizator.Text.ToLower() == "sa" && !Environment.GetCommandLineArgs().Contains("-sa"))
+                if (User.ToLower() == "sa" && !Environment.GetCommandLineArgs().Contains("-sa"))
                 {
                     MessageBox.Show($"Autentificarea cu {User} este dezactivată." + Environment.NewLine + Environment.NewLine +
                         "Programul va inchide.", Program.AppName, MessageBoxButtons.OK, MessageBoxIcon.Error);

@@ -186,7 +186,7 @@ namespace Nexus
                     _ = MessageBox.Show("Nu ati dat o parola!", Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     return;
                 }
-                if (txtUtilizator.Text.ToLower() == "sa" && !Environment.GetCommandLineArgs().Contains("-sa"))
+                if (User.ToLower() == "sa" && !Environment.GetCommandLineArgs().Contains("-sa"))
                 {
                     _ = MessageBox.Show($"Pentru a va loga cu utilizatorul \"{User}\" trebuie sa porniti aplicatia cu argumentul \"-sa\"", Program.AppName, MessageBoxButtons.OK, MessageBoxIcon.Error);
                     return;

@@ -67,6 +67,7 @@ namespace Nexus.Tests
         [InlineData("", "parola", "Nu ati dat un utilizator!")]
         [InlineData("ion", "", "Nu ati dat o parola!")]
         [InlineData("sa", "parola", "ElveNo: Pentru a va loga cu utilizatorul \"sa\" trebuie sa porniti aplicatia cu argumentul \"-sa\"")]
+        [InlineData(" sa ", "parola", "ElveNo: Pentru a va loga cu utilizatorul \"sa\" trebuie sa porniti aplicatia cu argumentul \"-sa\"")]
         public void AutentificareRespinsaInainteDeServer_UnMesajSiDialogulRamane(string utilizator, string parola, string mesaj)
         {
             using var form = new LoginForm(false, Ecran.Setari("[Principal]\r\n.\\OPRIT,1;Oprit\r\n"));

@@ -67,6 +67,7 @@ namespace Nexus.Tests
         [InlineData("", "parola", "Eroare autentificare: User invalid.")]
         [InlineData("ion", "", "Eroare autentificare: Parolă invalidă.")]
         [InlineData("sa", "parola", "Nexus: Autentificarea cu sa este dezactivată.")]
+        [InlineData(" sa ", "parola", "Nexus: Autentificarea cu sa este dezactivată.")]
         public void AutentificareRespinsaInainteDeServer_UnMesajSiDialogulRamane(string utilizator, string parola, string mesaj)
         {
             using var form = new LoginForm(false, Ecran.Setari("[Server]\r\nlocalhost,1;Oprit\r\n"));
