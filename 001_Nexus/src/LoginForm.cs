@@ -207,7 +207,7 @@ namespace Nexus
         {
             linie = linie.Trim();
             if (linie.ToLower().StartsWith("server="))
-                linie = linie.Remove(0, 8);
+                linie = linie.Remove(0, 7);
             linie = linie.Trim();
 
             if (linie.StartsWith("="))

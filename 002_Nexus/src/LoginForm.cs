@@ -153,7 +153,7 @@ namespace Nexus
             // Old school => Descrierea serverului =  Adresa de acces la server
             linie = linie.Trim();
             if (linie.ToLower().StartsWith("smal.data="))
-                linie = linie.Remove(0, 8);
+                linie = linie.Remove(0, 10);
 
             linie = linie.Trim();
             if (linie.StartsWith("="))

@@ -22,7 +22,7 @@ namespace Nexus.Tests
         [Fact]
         public void ListaServerelor_SortataDupaDenumire_CuUltimulServerSiUtilizator()
         {
-            var setari = Ecran.Setari("[Principal]\r\n.\\NEXUS;Principal B\r\nsrv2;Principal A\r\n;comentariu\r\n[Optionale]\r\nopt;Optional\r\n" +
+            var setari = Ecran.Setari("[Principal]\r\n.\\NEXUS;Principal B\r\nsmal.data=srv2;Principal A\r\n;comentariu\r\n[Optionale]\r\nopt;Optional\r\n" +
                                       "[Servere Contabilitate]\r\nconta\\BDGJ;Contabilitate\r\nconta\\ALTA;Alta\r\n" +
                                       "[Ultima[Server]Utilizata]\r\nconta\\BDGJ\r\n[Ultima[Utilizator]Utilizata]\r\nion\r\n");
 

@@ -22,7 +22,7 @@ namespace Nexus.Tests
         [Fact]
         public void ListaServerelor_SortataDupaDenumire_CuUltimulServerSiUtilizator()
         {
-            var setari = Ecran.Setari("[Server]\r\nlocalhost;Principal B\r\nsrv2;Principal A\r\n[ServereOptional]\r\nopt;Optional\r\n" +
+            var setari = Ecran.Setari("[Server]\r\nlocalhost;Principal B\r\nserver=srv2;Principal A\r\n[ServereOptional]\r\nopt;Optional\r\n" +
                                 "[ServereAccounting]\r\nconta;Contabilitate\r\nfara-punct-si-virgula\r\n[UserServer]\r\nlocalhost\r\n[UserNume]\r\nion\r\n");
 
             using var form = new LoginForm(false, setari);
