@@ -97,7 +97,7 @@ namespace Nexus
             {
                 comboServere.SelectedValue = serverName;
             }
-            else
+            if (comboServere.SelectedIndex < 0)
             {
                 comboServere.SelectedIndex = 0;
             }
@@ -502,7 +502,7 @@ namespace Nexus
             string result = string.Empty;
 
             var serverList = ReadSection(_fisierIni, "UserServer")
-                .Where(x => x.Contains(";") || x.Contains("localhost"))
+                .Where(x => !x.StartsWith(";"))
                 .ToArray();
 
             if (serverList.Length > 0)

@@ -66,7 +66,7 @@ namespace Nexus
             var lastUsedServer = GetLastUsedServer();
             if (lastUsedServer != string.Empty)
                 comboServere.SelectedValue = lastUsedServer;
-            else
+            if (comboServere.SelectedIndex < 0)
                 comboServere.SelectedIndex = 0;
             var lastUsedUser = GetLastUsedUser();
             if (lastUsedUser != string.Empty)

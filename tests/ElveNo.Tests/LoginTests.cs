@@ -37,12 +37,14 @@ namespace Nexus.Tests
         }
 
         [Fact]
-        public void FaraServerPrincipal_ServerulImplicit()
+        public void FaraServerPrincipal_ServerulImplicit_SiUltimulServerScosDinListaAlegePrimulServer()
         {
-            using var form = new LoginForm(false, Ecran.Setari("[Optionale]\r\nopt;Optional\r\n"));
+            using var form = new LoginForm(false, Ecran.Setari("[Optionale]\r\nopt;Optional\r\n[Ultima[Server]Utilizata]\r\nscos\\BDGJ\r\n"));
 
-            var servere = Ecran.Camp<ComboBox>(form, "comboServere").Items.Cast<Server>().Select(s => $"{s.Denumire}={s.Adresa}:{s.TipServer}");
+            var combo = Ecran.Camp<ComboBox>(form, "comboServere");
+            var servere = combo.Items.Cast<Server>().Select(s => $"{s.Denumire}={s.Adresa}:{s.TipServer}");
             Assert.Equal(new[] { "GC18 - (local)\\SQLEXPRESS=(local)\\SQLEXPRESS:Principal", "Optional=opt:Optional" }, servere);
+            Assert.Equal("(local)\\SQLEXPRESS", combo.SelectedValue);
         }
 
         [Fact]

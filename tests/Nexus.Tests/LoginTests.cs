@@ -23,25 +23,27 @@ namespace Nexus.Tests
         public void ListaServerelor_SortataDupaDenumire_CuUltimulServerSiUtilizator()
         {
             var setari = Ecran.Setari("[Server]\r\nlocalhost;Principal B\r\nserver=srv2;Principal A\r\n[ServereOptional]\r\nopt;Optional\r\n" +
-                                "[ServereAccounting]\r\nconta;Contabilitate\r\nfara-punct-si-virgula\r\n[UserServer]\r\nlocalhost\r\n[UserNume]\r\nion\r\n");
+                                "[ServereAccounting]\r\nconta;Contabilitate\r\nfara-punct-si-virgula\r\n[UserServer]\r\nsrv2\r\n[UserNume]\r\nion\r\n");
 
             using var form = new LoginForm(false, setari);
 
             var combo = Ecran.Camp<ComboBox>(form, "comboServere");
             var servere = combo.Items.Cast<Server>().Select(s => $"{s.Denumire}={s.Adresa}:{s.TipServer}");
             Assert.Equal(new[] { "Contabilitate=conta:ServConta", "Optional=opt:Optional", "Principal A=srv2:Principal", "Principal B=localhost:Principal" }, servere);
-            Assert.Equal("localhost", combo.SelectedValue);
+            Assert.Equal("srv2", combo.SelectedValue);
             Assert.Equal("ion", form.User);
             Assert.False(form.IsServConta);
         }
 
         [Fact]
-        public void FaraServerPrincipal_ServerulImplicit()
+        public void FaraServerPrincipal_ServerulImplicit_SiUltimulServerScosDinListaAlegePrimulServer()
         {
-            using var form = new LoginForm(false, Ecran.Setari("[ServereOptional]\r\nopt;Optional\r\n"));
+            using var form = new LoginForm(false, Ecran.Setari("[ServereOptional]\r\nopt;Optional\r\n[UserServer]\r\nscos\r\n"));
 
-            var servere = Ecran.Camp<ComboBox>(form, "comboServere").Items.Cast<Server>().Select(s => $"{s.Denumire}={s.Adresa}:{s.TipServer}");
+            var combo = Ecran.Camp<ComboBox>(form, "comboServere");
+            var servere = combo.Items.Cast<Server>().Select(s => $"{s.Denumire}={s.Adresa}:{s.TipServer}");
             Assert.Equal(new[] { "Optional=opt:Optional", "server implicit=localhost:Principal" }, servere);
+            Assert.Equal("opt", combo.SelectedValue);
         }
 
         [Fact]
