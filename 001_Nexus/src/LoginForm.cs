@@ -442,6 +442,11 @@ namespace Nexus
                         CenterToScreen();
                     }
 
+                    // Codul OTP se cere pentru utilizatorul, parola si serverul deja verificate
+                    txtUtilizator.ReadOnly = true;
+                    txtParola.ReadOnly = true;
+                    comboServere.Enabled = false;
+
                     fazaAutentificare = 2;
                     return;
                 }

@@ -75,7 +75,7 @@ namespace Nexus.Tests
         }
 
         [Fact]
-        public void DoiPasi_CheieNouaCuCodQR_CodGresitRefuzat_CodBunIntra_CheiaCerutaLaUrmatoarea()
+        public void DoiPasi_CheieNouaCuCodQR_CodGresitRefuzat_UtilizatorulNuSeMaiSchimba_CodBunIntra_CheiaCerutaLaUrmatoarea()
         {
             Baza.Valoare("insert into par values ('UC', 'OTP', 1, '1')");
             try
@@ -89,8 +89,11 @@ namespace Nexus.Tests
                     proces.Scrie("000000");
                     proces.Taste("Return");
                     Assert.Contains("Nu am putut efectua conexiunea pentru utilizatorul \"sa\"", proces.Mesaj());
+                    proces.Fereastra("^" + Dialog + "$");
+                    proces.Clic(200, 168);
+                    proces.Scrie("x");
                     proces.CodOTP(Dialog, new Totp(Base32Encoding.ToBytes(cheie)).ComputeTotp());
-                    proces.Fereastra(@"^ElveNo .*\| ServerClient=");
+                    Assert.Contains("Utilizator=sa |", proces.Fereastra(@"^ElveNo .*\| ServerClient="));
                     Assert.Equal(cheie, Baza.Valoare("select cheie from NexusSetup where utilizator = @p0", "sa"));
                 }
 

@@ -94,7 +94,7 @@ namespace Nexus.Tests
         }
 
         [Fact]
-        public void DoiPasi_CheieNouaCuCodQR_CodGresitRefuzat_CodBunIntra_CheiaCerutaLaUrmatoarea()
+        public void DoiPasi_CheieNouaCuCodQR_CodGresitRefuzat_UtilizatorulNuSeMaiSchimba_CodBunIntra_CheiaCerutaLaUrmatoarea()
         {
             Baza.Valoare("insert into dbo.wTip2FA values ('Timp')");
             try
@@ -108,8 +108,11 @@ namespace Nexus.Tests
                     proces.Scrie("000000");
                     proces.Taste("Return");
                     Assert.Contains("Autentificarea a eșuat, verificați user-ul ion și codul OTP.", proces.Mesaj());
+                    proces.Fereastra("^" + Dialog + "$");
+                    proces.Clic(200, 168);
+                    proces.Scrie("x");
                     proces.CodOTP(Dialog, new Totp(Base32Encoding.ToBytes(cheie)).ComputeTotp());
-                    proces.Fereastra(@"^MainForm .*\| ServerClient=");
+                    Assert.Contains("Utilizator=ion |", proces.Fereastra(@"^MainForm .*\| ServerClient="));
                     Assert.Equal(cheie, Baza.Valoare("select dbo.wfUNCheieOTP(@p0)", "ion"));
                 }
 
