@@ -76,7 +76,8 @@ namespace Nexus
                 // Logo CalroDex
                 using Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream($"{nameof(Nexus)}.Imagini.CalroDex 20 gray.ico");
                 Icon = new Icon(stream);
-                using Stream stream2 = Assembly.GetExecutingAssembly().GetManifestResourceStream($"{nameof(Nexus)}.Imagini.CalroDex 135x37.jpg");
+                // Imaginea citeste din flux cat timp exista, deci fluxul ramane deschis
+                Stream stream2 = Assembly.GetExecutingAssembly().GetManifestResourceStream($"{nameof(Nexus)}.Imagini.CalroDex 135x37.jpg");
                 pictureBox1.Image = Image.FromStream(stream2);
                 pictureBox1.SizeMode = PictureBoxSizeMode.AutoSize;
                 pictureBox1.Top = pictureBox1.Top - 7;

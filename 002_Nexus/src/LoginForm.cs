@@ -51,7 +51,8 @@ namespace Nexus
             if (isSenior)
             {
                 using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("Nexus.Resources.Images.Menu.program_senior.ico")!) { Icon = new Icon(stream); }
-                using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("Nexus.Resources.Images.Menu.ico_senior_logo.png")!) { pictureBox1.Image = Image.FromStream(stream); }
+                // Imaginea citeste din flux cat timp exista, deci fluxul ramane deschis
+                pictureBox1.Image = Image.FromStream(Assembly.GetExecutingAssembly().GetManifestResourceStream("Nexus.Resources.Images.Menu.ico_senior_logo.png")!);
                 pictureBox1.SizeMode = PictureBoxSizeMode.AutoSize;
                 pictureBox1.Top -= 7;
                 label2.ForeColor = Color.Black;
