@@ -248,9 +248,9 @@ namespace Nexus
                     {
                         command.CommandTimeout = 0;
                         command.CommandType = CommandType.Text;
-                        command.CommandText = "select v.versiune, v.fisier from versiuniExecutabile v where v.aplicatia = @aplicatia and v.versiune >= @versiune";
+                        // Versiunile se compara mai jos ca Version, nu ca text (10.0.0.0 e mai nou decat 9.0.0.0)
+                        command.CommandText = "select v.versiune, v.fisier from versiuniExecutabile v where v.aplicatia = @aplicatia";
                         command.Parameters.Add(new SqlParameter("@aplicatia", an.Name));
-                        command.Parameters.Add(new SqlParameter("@versiune", versiuneApp.ToString()));
 
                         using (var reader = command.ExecuteReader())
                         {

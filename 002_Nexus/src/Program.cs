@@ -186,9 +186,9 @@ internal class Program
                 using SqlCommand cmmd = connn.CreateCommand();
                 cmmd.CommandTimeout = 0;
                 cmmd.CommandType = CommandType.Text;
-                cmmd.CommandText = "SELECT Versiune,Blob FROM Assemblies WHERE Nume=@name AND Versiune>@ver";
+                // Versiunile se compara mai jos ca Version, nu ca text (10.0.0.0 e mai nou decat 9.0.0.0)
+                cmmd.CommandText = "SELECT Versiune,Blob FROM Assemblies WHERE Nume=@name";
                 cmmd.Parameters.Add(new SqlParameter("name", asmName.Name));
-                cmmd.Parameters.Add(new SqlParameter("ver", ver.ToString()));
                 using SqlDataReader rdr = cmmd.ExecuteReader();
                 if (rdr.HasRows)
                 {

@@ -12,7 +12,7 @@ namespace Nexus.Tests
         private const string Logare = "{\"ServerLocal\":\".\\\\NEXUS\",\"ServerClient\":\".\\\\NEXUS\",\"Utilizator\":\"sa\",\"Parola\":\"<sa-password>\",\"IsServConta\":false,\"CodLimba\":\"RO\"}";
 
         [Fact]
-        public void ExecutabilNouInBaza_IlInlocuiesteSiRepornesteCuLogarea_DarNuCuNoupdate()
+        public void ExecutabilNouInBaza_IlInlocuiesteSiRepornesteCuLogarea_SiVersiunea10DupaVersiunea9_DarNuCuNoupdate()
         {
             Proces.Stocheaza("002 program 9.0.0.0");
             try
@@ -33,6 +33,12 @@ namespace Nexus.Tests
                 Assert.Contains(exe + " -sa", Proces.Comanda("pgrep", $"-af {exe}"));
                 Assert.False(File.Exists(exe + ".old"));
                 Assert.False(File.Exists(Path.Combine(proces.Dosar, "Assemblies", "vechi.dll.old1")));
+                proces.Opreste();
+
+                Proces.Stocheaza("002 program 10.0.0.0");
+                proces.Porneste("ElveNo.exe", intrare: Logare);
+                proces.Fereastra(@"^ElveNo .*\| ServerClient=");
+                Assert.Equal(new Version(10, 0, 0, 0), AssemblyName.GetAssemblyName(exe).Version);
             }
             finally
             {

@@ -12,7 +12,7 @@ namespace Nexus.Tests
         private const string Logare = "{\"ServerLocal\":\"localhost\",\"ServerClient\":\"localhost\",\"Username\":\"ion\",\"Password\":\"ion\",\"IsServConta\":false,\"CodLimba\":\"RO\"}";
 
         [Fact]
-        public void ExecutabilNouInBaza_IlInlocuiesteSiRepornesteCuLogarea_DarNuCuChangePass()
+        public void ExecutabilNouInBaza_IlInlocuiesteSiRepornesteCuLogarea_SiVersiunea10DupaVersiunea9_DarNuCuChangePass()
         {
             Proces.Stocheaza("001 program 9.0.0.0");
             try
@@ -33,6 +33,12 @@ namespace Nexus.Tests
                 Assert.Contains(exe + " -sa", Proces.Comanda("pgrep", $"-af {exe}"));
                 Assert.False(File.Exists(exe + "_old"));
                 Assert.False(File.Exists(Path.Combine(proces.Dosar, "System", "vechi.dll_old1")));
+                proces.Opreste();
+
+                Proces.Stocheaza("001 program 10.0.0.0");
+                proces.Porneste("Nexus.exe", intrare: Logare);
+                proces.Fereastra(@"^MainForm .*\| ServerClient=");
+                Assert.Equal(new Version(10, 0, 0, 0), AssemblyName.GetAssemblyName(exe).Version);
             }
             finally
             {
