@@ -610,9 +610,15 @@ namespace Nexus
                 using var gzip = new DeflateStream(ms, CompressionMode.Decompress);
                 gzip.CopyTo(fs);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                TratError(ex);
+                // Fisierul scris pe jumatate nu ramane, iar apelantul afla de eroare
+                if (fs != null)
+                {
+                    fs.Dispose();
+                    File.Delete(file);
+                }
+                throw;
             }
             finally
             {

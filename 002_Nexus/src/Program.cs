@@ -465,9 +465,15 @@ internal class Program
             using DeflateStream gs = new DeflateStream(ms, CompressionMode.Decompress);
             gs.CopyTo(fs);
         }
-        catch (Exception ex)
+        catch (Exception)
         {
-            TratError(ex);
+            // Fisierul scris pe jumatate nu ramane, iar apelantul afla de eroare
+            if (fs != null)
+            {
+                fs.Close();
+                File.Delete(file);
+            }
+            throw;
         }
         finally
         {

@@ -47,6 +47,25 @@ namespace Nexus.Tests
         }
 
         [Fact]
+        public void ExecutabilStricatInBaza_MesajSiExecutabilulVechiRamane()
+        {
+            Baza.Valoare("insert into Assemblies (Nume, Versiune, VersiuneFisier, Blob) values ('ElveNo', '9.0.0.0', '9.0.0.0', '\\xff')");
+            try
+            {
+                using var proces = new Proces();
+                proces.Porneste("ElveNo.exe", intrare: Logare);
+
+                Assert.Contains("Eroare la actualizare", proces.Mesaj());
+                proces.Fereastra(@"^ElveNo .*\| ServerClient=");
+                Assert.Equal(new Version(1, 0, 0, 0), AssemblyName.GetAssemblyName(Path.Combine(proces.Dosar, "ElveNo.exe")).Version);
+            }
+            finally
+            {
+                Baza.Valoare("delete from Assemblies where Nume = @p0", "ElveNo");
+            }
+        }
+
+        [Fact]
         public void ADouaInstanta_TrimiteArgumentulPrinPipe_SauIeseFaraAscultator()
         {
             using var proces = new Proces();

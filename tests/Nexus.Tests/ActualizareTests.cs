@@ -47,6 +47,25 @@ namespace Nexus.Tests
         }
 
         [Fact]
+        public void ExecutabilStricatInBaza_MesajSiExecutabilulVechiRamane()
+        {
+            Baza.Valoare("insert into versiuniExecutabile values ('Nexus', '9.0.0.0', '\\xff')");
+            try
+            {
+                using var proces = new Proces();
+                proces.Porneste("Nexus.exe", intrare: Logare);
+
+                Assert.Contains("Eroare Actualizare!", proces.Mesaj());
+                proces.Fereastra(@"^MainForm .*\| ServerClient=");
+                Assert.Equal(new Version(1, 0, 0, 0), AssemblyName.GetAssemblyName(Path.Combine(proces.Dosar, "Nexus.exe")).Version);
+            }
+            finally
+            {
+                Baza.Valoare("delete from versiuniExecutabile");
+            }
+        }
+
+        [Fact]
         public void ADouaInstanta_TrimiteArgumentulPrinPipe_SauIeseFaraAscultator()
         {
             using var proces = new Proces();
