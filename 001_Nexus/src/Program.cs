@@ -505,7 +505,7 @@ namespace Nexus
                 command.CommandType = CommandType.Text;
                 command.Parameters.AddWithValue("@aplicatia", name);
 
-                command.CommandText = "SELECT TOP 1 pa.versiune, pa.cultureToken, pa.publicToken, pa.fileVersion, pa.id FROM dll pa WHERE pa.inUz = 1 AND pa.versiune IN (SELECT TOP 1 pav.versiune FROM dll pav WHERE pav.aplicatia = @aplicatia and pav.inUz = 1 ORDER BY pav.versiune Desc)";
+                command.CommandText = "SELECT TOP 1 pa.versiune, pa.cultureToken, pa.publicToken, pa.fileVersion, pa.id FROM dll pa WHERE pa.aplicatia = @aplicatia AND pa.inUz = 1 AND pa.versiune IN (SELECT TOP 1 pav.versiune FROM dll pav WHERE pav.aplicatia = @aplicatia and pav.inUz = 1 ORDER BY pav.versiune Desc)";
 
                 using (var reader = command.ExecuteReader())
                 {

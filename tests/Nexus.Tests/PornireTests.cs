@@ -71,6 +71,18 @@ namespace Nexus.Tests
         }
 
         [Fact]
-        public void AltaBibliotecaNegasita_CautataLaFelInBaza() => Baza.BibliotecaNegasita("localhost", "NexusWinUI.MainForm, Nexus.MainForm", "fisier/Nexus.MainForm.dll");
+        public void AltaBibliotecaNegasita_CautataLaFelInBaza_NuAltModulCuAceeasiVersiune()
+        {
+            Baza.Valoare("insert into dll (id, aplicatia, versiune, fileVersion, fisier) values (0, 'Altul', '1.0.0.0', '1.0.0.0', '\\xff')");
+            Baza.Valoare("cluster dll using dll_pkey");
+            try
+            {
+                Baza.BibliotecaNegasita("localhost", "NexusWinUI.MainForm, Nexus.MainForm", "fisier/Nexus.MainForm.dll");
+            }
+            finally
+            {
+                Baza.Valoare("delete from dll where id = 0");
+            }
+        }
     }
 }
