@@ -424,7 +424,7 @@ namespace Nexus
 
         private static void VerificareSIDAdmin(string connectionString)
         {
-            SqlConnection connection = new SqlConnection(connectionString);
+            using SqlConnection connection = new SqlConnection(connectionString);
 
             connection.Open();
             using (SqlCommand command = connection.CreateCommand())
@@ -457,7 +457,7 @@ namespace Nexus
                 }
 
                 var assFolder = Path.Combine(AppContext.BaseDirectory, "fisier");
-                if (assemblyName.Name.EndsWith(".dll") == true && !string.IsNullOrWhiteSpace(assemblyName.CultureName))
+                if (assemblyName.Name.EndsWith(".resources") == true && !string.IsNullOrWhiteSpace(assemblyName.CultureName))
                 {
                     assFolder = Path.Combine(assFolder, assemblyName.CultureInfo.TwoLetterISOLanguageName);
                 }
@@ -733,9 +733,9 @@ namespace Nexus
         /// </summary>
         static private void StergeFisireVechiNefolosite()
         {
-            if (Directory.Exists(AppContext.BaseDirectory + "System\\"))
+            if (Directory.Exists(AppContext.BaseDirectory + "fisier\\"))
             {
-                foreach (var item in Directory.EnumerateFiles(AppContext.BaseDirectory + "System\\", "*.*_*"))
+                foreach (var item in Directory.EnumerateFiles(AppContext.BaseDirectory + "fisier\\", "*.*_old*"))
                 {
                     try
                     {

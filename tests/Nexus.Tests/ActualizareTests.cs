@@ -25,14 +25,14 @@ namespace Nexus.Tests
                 proces.Opreste();
                 Assert.Equal(new Version(1, 0, 0, 0), AssemblyName.GetAssemblyName(exe).Version);
 
-                Directory.CreateDirectory(Path.Combine(proces.Dosar, "System"));
-                File.WriteAllText(Path.Combine(proces.Dosar, "System", "vechi.dll_old1"), string.Empty);
+                Directory.CreateDirectory(Path.Combine(proces.Dosar, "fisier"));
+                File.WriteAllText(Path.Combine(proces.Dosar, "fisier", "vechi.dll_old1"), string.Empty);
                 proces.Porneste("Nexus.exe", "-sa", Logare);
                 Assert.Contains("Utilizator=ion | Parola=ion", proces.Fereastra(@"^MainForm .*\| ServerClient="));
                 Assert.Equal(new Version(9, 0, 0, 0), AssemblyName.GetAssemblyName(exe).Version);
                 Assert.Contains(exe + " -sa", Proces.Comanda("pgrep", $"-af {exe}"));
                 Assert.False(File.Exists(exe + "_old"));
-                Assert.False(File.Exists(Path.Combine(proces.Dosar, "System", "vechi.dll_old1")));
+                Assert.False(File.Exists(Path.Combine(proces.Dosar, "fisier", "vechi.dll_old1")));
                 proces.Opreste();
 
                 Proces.Stocheaza("001 program 10.0.0.0");
