@@ -1,9 +1,10 @@
-using Nexus.Storage;
+using System.Collections;
+using System.Collections.Generic;
 
 namespace Nexus.Storage
 {
-	internal interface IItemSource<T> : ISourceProvider
+	internal interface IItemSource<T> : IEnumerable
 	{
-		ITypedSource<T> GetEnumerator();
+		new IEnumerator<T> GetEnumerator();
 	}
 }

@@ -1,6 +1,0 @@
-namespace Nexus.Storage
-{
-	internal interface ITypedSource<T>
-	{
-	}
-}
