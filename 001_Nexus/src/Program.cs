@@ -99,44 +99,24 @@ namespace Nexus
                     return;
                 }
 
-                JsonElement jse;
-
-                var elp = Console.In.ReadToEnd();
-                if (elp != string.Empty)
+                var loginInfo = Console.In.ReadToEnd();
+                if (loginInfo != string.Empty)
                 {
-                    AppContext.SetData("LoginInfo", elp);
+                    AppContext.SetData("LoginInfo", loginInfo);
 
-                    var doc = JsonDocument.Parse(elp, default);
-                    jse = doc.RootElement;
-
-                    jse = jse.GetProperty("ServerLocal");
-                    _serverLocal = jse.GetString();
-
-                    jse = doc.RootElement;
-                    jse = jse.GetProperty("ServerClient");
-                    _serverClient = jse.GetString();
-
-                    jse = doc.RootElement;
-                    jse = jse.GetProperty("Username");
-                    _utilizator = jse.GetString();
-
-                    jse = doc.RootElement;
-                    jse = jse.GetProperty("Password");
-                    _parola = jse.GetString();
-
-                    jse = doc.RootElement;
-                    jse = jse.GetProperty("IsServConta");
-                    _isServConta = jse.GetBoolean();
-
-                    jse = doc.RootElement;
-                    jse = jse.GetProperty("CodLimba");
-                    _codLimba = jse.GetString();
+                    var doc = JsonDocument.Parse(loginInfo, default);
+                    _serverLocal = doc.RootElement.GetProperty("ServerLocal").GetString();
+                    _serverClient = doc.RootElement.GetProperty("ServerClient").GetString();
+                    _utilizator = doc.RootElement.GetProperty("Username").GetString();
+                    _parola = doc.RootElement.GetProperty("Password").GetString();
+                    _isServConta = doc.RootElement.GetProperty("IsServConta").GetBoolean();
+                    _codLimba = doc.RootElement.GetProperty("CodLimba").GetString();
                 }
                 else
                 {
                     Login();
 
-                    AppContext.SetData("LoginInfo", System.Text.Json.JsonSerializer.Serialize(new
+                    AppContext.SetData("LoginInfo", JsonSerializer.Serialize(new
                     {
                         ServerLocal = _serverLocal,
                         ServerClient = _serverClient,

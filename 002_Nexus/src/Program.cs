@@ -50,7 +50,7 @@ internal class Program
             MessageBox.Show("Nu exista fisierul de configurare: " + _fisierSetariIni);
             Environment.Exit(0);
         }
-        AssemblyLoadContext.Default.Resolving += new Func<AssemblyLoadContext, AssemblyName, Assembly>(ResolveAssembly);
+        AssemblyLoadContext.Default.Resolving += ResolveAssembly;
         AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
     }
 
@@ -82,25 +82,12 @@ internal class Program
             {
                 AppContext.SetData("Parametri", parametri);
                 JsonDocument param = JsonDocument.Parse(parametri);
-                JsonElement json;
-                json = param.RootElement;
-                json = json.GetProperty("ServerLocal");
-                _serverLocal = json.GetString();
-                json = param.RootElement;
-                json = json.GetProperty("ServerClient");
-                _serverClient = json.GetString();
-                json = param.RootElement;
-                json = json.GetProperty("Utilizator");
-                _utilizator = json.GetString();
-                json = param.RootElement;
-                json = json.GetProperty("Parola");
-                _parola = json.GetString();
-                json = param.RootElement;
-                json = json.GetProperty("IsServConta");
-                _isServConta = json.GetBoolean();
-                json = param.RootElement;
-                json = json.GetProperty("CodLimba");
-                _codLimba = json.GetString();
+                _serverLocal = param.RootElement.GetProperty("ServerLocal").GetString();
+                _serverClient = param.RootElement.GetProperty("ServerClient").GetString();
+                _utilizator = param.RootElement.GetProperty("Utilizator").GetString();
+                _parola = param.RootElement.GetProperty("Parola").GetString();
+                _isServConta = param.RootElement.GetProperty("IsServConta").GetBoolean();
+                _codLimba = param.RootElement.GetProperty("CodLimba").GetString();
             }
             _localConnectionString = GetConnectionString(_serverLocal, "sa", ParolaSA, 15);
             _clientConnectionString = GetConnectionString(_serverClient, "sa", ParolaSA, 15);
@@ -132,7 +119,7 @@ internal class Program
             {
                 throw new Exception("Exista biblioteca Nexus.dll, dar nu exista metoda publica main ElveNo");
             }
-            EnsureKeyExists(Registry.CurrentUser, "Software/Microsoft/Windows/CurrentVersion/App Paths/" + AppName.ToLower().Replace("nexus ", string.Empty), "" + AppName);
+            EnsureKeyExists(Registry.CurrentUser, "Software/Microsoft/Windows/CurrentVersion/App Paths/" + AppName.ToLower().Replace("nexus ", string.Empty), AppName);
             SetValue(Registry.CurrentUser, "Software/Microsoft/Windows/CurrentVersion/App Paths/" + AppName.ToLower().Replace("nexus ", string.Empty), "Path", string.Empty);
             EnsureKeyExists(Registry.CurrentUser, "Software/Classes/Applications/" + AppName.ToLower().Replace("nexus ", string.Empty) + "/shell/open/command", Path.Combine(Application.StartupPath, _isSenior ? "ElveNo.exe" : "ElveNo.exe") + " \"%1\"");
             EnsureKeyExists(Registry.CurrentUser, "Software/Classes/Applications/" + AppName.ToLower().Replace("nexus ", string.Empty) + "/shell/print/command", "rundll32 " + Path.Combine(Application.StartupPath, _isSenior ? "ElveNo.exe" : "ElveNo.exe") + " ,OpenAs_RunDLL \"%1\"");
@@ -180,16 +167,16 @@ internal class Program
             AssemblyName asmName = Assembly.GetExecutingAssembly().GetName();
             Version ver = asmName.Version;
             byte[] buffer = null;
-            using (SqlConnection connn = new SqlConnection(connectionString))
+            using (SqlConnection conn = new SqlConnection(connectionString))
             {
-                connn.Open();
-                using SqlCommand cmmd = connn.CreateCommand();
-                cmmd.CommandTimeout = 0;
-                cmmd.CommandType = CommandType.Text;
+                conn.Open();
+                using SqlCommand cmd = conn.CreateCommand();
+                cmd.CommandTimeout = 0;
+                cmd.CommandType = CommandType.Text;
                 // Versiunile se compara mai jos ca Version, nu ca text (10.0.0.0 e mai nou decat 9.0.0.0)
-                cmmd.CommandText = "SELECT Versiune,Blob FROM Assemblies WHERE Nume=@name";
-                cmmd.Parameters.Add(new SqlParameter("name", asmName.Name));
-                using SqlDataReader rdr = cmmd.ExecuteReader();
+                cmd.CommandText = "SELECT Versiune,Blob FROM Assemblies WHERE Nume=@name";
+                cmd.Parameters.Add(new SqlParameter("name", asmName.Name));
+                using SqlDataReader rdr = cmd.ExecuteReader();
                 if (rdr.HasRows)
                 {
                     while (rdr.Read())
@@ -295,26 +282,26 @@ internal class Program
     }
     private static void VerificareActualizare(string connectionString)
     {
-        using SqlConnection connn = new SqlConnection(connectionString);
-        connn.Open();
-        using SqlCommand cmmd = connn.CreateCommand();
-        cmmd.CommandTimeout = 0;
-        cmmd.CommandType = CommandType.Text;
-        cmmd.CommandText = "sp_lock";
-        if (cmmd.ExecuteScalar() != null)
+        using SqlConnection conn = new SqlConnection(connectionString);
+        conn.Open();
+        using SqlCommand cmd = conn.CreateCommand();
+        cmd.CommandTimeout = 0;
+        cmd.CommandType = CommandType.Text;
+        cmd.CommandText = "sp_lock";
+        if (cmd.ExecuteScalar() != null)
         {
             throw new Exception("Programul " + AppName + " este blocat permanent");
         }
     }
     private static void VerificareVersiuneServer(string connectionString)
     {
-        using SqlConnection connn = new SqlConnection(connectionString);
-        connn.Open();
-        using SqlCommand cmmd = connn.CreateCommand();
-        cmmd.CommandTimeout = 0;
-        cmmd.CommandType = CommandType.Text;
-        cmmd.CommandText = "sp_version";
-        int? numVersiune = cmmd.ExecuteScalar() as int?;
+        using SqlConnection conn = new SqlConnection(connectionString);
+        conn.Open();
+        using SqlCommand cmd = conn.CreateCommand();
+        cmd.CommandTimeout = 0;
+        cmd.CommandType = CommandType.Text;
+        cmd.CommandText = "sp_version";
+        int? numVersiune = cmd.ExecuteScalar() as int?;
         if (!numVersiune.HasValue || numVersiune < 22000000)
         {
             throw new Exception($"Versiunea serverului de SQL Server ({numVersiune}) nu este acceptata (minim 2.2.0).\r\nActualizati versiunea manual (poate fi gasita pe www.producator.example)");
@@ -322,13 +309,13 @@ internal class Program
     }
     private static void VerificareSIDAdmin(string connectionString)
     {
-        using SqlConnection connn = new SqlConnection(connectionString);
-        connn.Open();
-        using SqlCommand cmmd = connn.CreateCommand();
-        cmmd.CommandTimeout = 0;
-        cmmd.CommandType = CommandType.Text;
-        cmmd.CommandText = "sp_sidadmin";
-        if (cmmd.ExecuteScalar() == null)
+        using SqlConnection conn = new SqlConnection(connectionString);
+        conn.Open();
+        using SqlCommand cmd = conn.CreateCommand();
+        cmd.CommandTimeout = 0;
+        cmd.CommandType = CommandType.Text;
+        cmd.CommandText = "sp_sidadmin";
+        if (cmd.ExecuteScalar() == null)
         {
             throw new Exception("Verificarea administratorului a esuat pentru " + (_isSenior ? "ElveNo" : "ElveNo") + ".");
         }
@@ -374,15 +361,15 @@ internal class Program
     }
     private static (string version, string culture, string publicKeyToken, string fileVersion, int id) GetDatabaseFileInfo(string name)
     {
-        (string, string, string, string, int) result = (string.Empty, string.Empty, string.Empty, string.Empty, 0);
-        using SqlConnection connn = new SqlConnection(_assemblyResolverConnectionString);
-        connn.Open();
-        using SqlCommand cmmd = connn.CreateCommand();
-        cmmd.CommandTimeout = 0;
-        cmmd.CommandType = CommandType.Text;
-        cmmd.Parameters.AddWithValue("nume", name);
-        cmmd.CommandText = "SELECT Versiune,Cultura,TokenPublic,VersiuneFisier,ID FROM Assemblies WHERE Nume=@nume";
-        using SqlDataReader rdr = cmmd.ExecuteReader();
+        (string version, string culture, string publicKeyToken, string fileVersion, int id) result = (string.Empty, string.Empty, string.Empty, string.Empty, 0);
+        using SqlConnection conn = new SqlConnection(_assemblyResolverConnectionString);
+        conn.Open();
+        using SqlCommand cmd = conn.CreateCommand();
+        cmd.CommandTimeout = 0;
+        cmd.CommandType = CommandType.Text;
+        cmd.Parameters.AddWithValue("nume", name);
+        cmd.CommandText = "SELECT Versiune,Cultura,TokenPublic,VersiuneFisier,ID FROM Assemblies WHERE Nume=@nume";
+        using SqlDataReader rdr = cmd.ExecuteReader();
         if (rdr.HasRows)
         {
             Version ver = new Version();
@@ -392,11 +379,11 @@ internal class Program
                 if (ver2 > ver)
                 {
                     ver = ver2;
-                    result.Item1 = rdr.GetString("Versiune").Trim();
-                    result.Item2 = rdr.GetString("Cultura").Trim();
-                    result.Item3 = rdr.GetString("TokenPublic").Trim().ToLower();
-                    result.Item4 = rdr.GetString("VersiuneFisier");
-                    result.Item5 = rdr.GetInt32("ID");
+                    result.version = rdr.GetString("Versiune").Trim();
+                    result.culture = rdr.GetString("Cultura").Trim();
+                    result.publicKeyToken = rdr.GetString("TokenPublic").Trim().ToLower();
+                    result.fileVersion = rdr.GetString("VersiuneFisier");
+                    result.id = rdr.GetInt32("ID");
                 }
             }
         }
@@ -404,7 +391,7 @@ internal class Program
     }
     private static (string version, string culture, string publicKeyToken, string fileVersion) GetDiscFileInfo(string file)
     {
-        (string, string, string, string) result = (string.Empty, string.Empty, string.Empty, string.Empty);
+        (string version, string culture, string publicKeyToken, string fileVersion) result = (string.Empty, string.Empty, string.Empty, string.Empty);
         if (!File.Exists(file))
         {
             return result;
@@ -412,13 +399,13 @@ internal class Program
         try
         {
             AssemblyName asmName = AssemblyName.GetAssemblyName(file);
-            result.Item1 = asmName.Version.ToString();
+            result.version = asmName.Version.ToString();
             if (!string.IsNullOrWhiteSpace(asmName.CultureName))
             {
-                result.Item2 = asmName.CultureInfo.TwoLetterISOLanguageName;
+                result.culture = asmName.CultureInfo.TwoLetterISOLanguageName;
             }
-            result.Item3 = BitConverter.ToString(asmName.GetPublicKeyToken()).Replace("-", string.Empty).ToLower();
-            result.Item4 = FileVersionInfo.GetVersionInfo(file).FileVersion.Replace("nexus ", string.Empty).Replace(',', '.');
+            result.publicKeyToken = BitConverter.ToString(asmName.GetPublicKeyToken()).Replace("-", string.Empty).ToLower();
+            result.fileVersion = FileVersionInfo.GetVersionInfo(file).FileVersion.Replace("nexus ", string.Empty).Replace(',', '.');
         }
         catch
         {
@@ -427,14 +414,14 @@ internal class Program
     }
     private static bool DownloadFile(int id, string file)
     {
-        using SqlConnection connn = new SqlConnection(_assemblyResolverConnectionString);
-        connn.Open();
-        using SqlCommand cmmd = connn.CreateCommand();
-        cmmd.CommandTimeout = 0;
-        cmmd.CommandType = CommandType.Text;
-        cmmd.CommandText = "SELECT Blob FROM Assemblies WHERE ID=@ID";
-        cmmd.Parameters.AddWithValue("ID", id);
-        if (cmmd.ExecuteScalar() is byte[] buffer)
+        using SqlConnection conn = new SqlConnection(_assemblyResolverConnectionString);
+        conn.Open();
+        using SqlCommand cmd = conn.CreateCommand();
+        cmd.CommandTimeout = 0;
+        cmd.CommandType = CommandType.Text;
+        cmd.CommandText = "SELECT Blob FROM Assemblies WHERE ID=@ID";
+        cmd.Parameters.AddWithValue("ID", id);
+        if (cmd.ExecuteScalar() is byte[] buffer)
         {
             string folder = Path.GetDirectoryName(file);
             if (!Directory.Exists(folder))
