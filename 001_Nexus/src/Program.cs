@@ -95,7 +95,7 @@ namespace Nexus
                 // Mesaj trimis pentru redeschiderea celei de a doua instante a Nexus-ului
                 if (args.Length == 2 && args[0] == "--second-instance")
                 {
-                    SendMessageAsync(args);
+                    SendMessage(args);
                     return;
                 }
 
@@ -136,7 +136,7 @@ namespace Nexus
 
                 VerificareExecutie(_localConnectionString);
                 ActualizeazaExecutabil(_clientConnectionString);
-                StergeFisireVechiNefolosite();
+                StergeFisiereVechiNefolosite();
 
                 _assemblyResolverConnectionString = _clientConnectionString;
                 if (_serverClient != _serverLocal)
@@ -145,14 +145,14 @@ namespace Nexus
                 }
 
                 _assemblyResolverConnectionString = _clientConnectionString;
-                Assembly frm = ResolveAssembly("Nexus.MainForm");
+                Assembly assemblyMain = ResolveAssembly("Nexus.MainForm");
 
-                if (frm == null)
+                if (assemblyMain == null)
                 {
                     throw new Exception("Nu exista fisierul nexus.mainform.dll");
                 }
 
-                var mainForm = frm.CreateInstance("NexusWinUI.MainForm", false, BindingFlags.CreateInstance | BindingFlags.Instance | BindingFlags.Public, null, new object[] { ParolaSA,
+                var mainForm = assemblyMain.CreateInstance("NexusWinUI.MainForm", false, BindingFlags.CreateInstance | BindingFlags.Instance | BindingFlags.Public, null, new object[] { ParolaSA,
                                                                                                                                                                  new Func<string, Assembly>(ResolveAssembly),
                                                                                                                                                                      _serverLocal,
                                                                                                                                                                      _serverClient,
@@ -274,7 +274,7 @@ namespace Nexus
             }
             catch (Exception ex)
             {
-                if (File.Exists(fileName) == false && File.Exists(fileName + "_old"))
+                if (!File.Exists(fileName) && File.Exists(fileName + "_old"))
                 {
                     File.Move(fileName + "_old", fileName, true);
                 }
@@ -437,7 +437,7 @@ namespace Nexus
                 }
 
                 var assFolder = Path.Combine(AppContext.BaseDirectory, "fisier");
-                if (assemblyName.Name.EndsWith(".resources") == true && !string.IsNullOrWhiteSpace(assemblyName.CultureName))
+                if (assemblyName.Name.EndsWith(".resources") && !string.IsNullOrWhiteSpace(assemblyName.CultureName))
                 {
                     assFolder = Path.Combine(assFolder, assemblyName.CultureInfo.TwoLetterISOLanguageName);
                 }
@@ -587,8 +587,8 @@ namespace Nexus
                     fs = File.Create(file);
                 }
                 using var ms = new MemoryStream(buffer);
-                using var gzip = new DeflateStream(ms, CompressionMode.Decompress);
-                gzip.CopyTo(fs);
+                using var deflate = new DeflateStream(ms, CompressionMode.Decompress);
+                deflate.CopyTo(fs);
             }
             catch (Exception)
             {
@@ -618,7 +618,7 @@ namespace Nexus
             }
         }
 
-        private static void SendMessageAsync(string[] args)
+        private static void SendMessage(string[] args)
         {
             using NamedPipeClientStream pipe = new NamedPipeClientStream(".", _pipeName, PipeDirection.InOut, PipeOptions.WriteThrough);
             try
@@ -651,7 +651,7 @@ namespace Nexus
         {
             if (rootKey == null)
             {
-                throw new Exception($"Eroare in metoda EnsureKeyExists, parametru rootKey mandatoriu");
+                throw new Exception("Eroare in metoda EnsureKeyExists, parametru rootKey mandatoriu");
             }
 
             RegistryKey regKey = rootKey;
@@ -711,7 +711,7 @@ namespace Nexus
         /// <summary>
         /// Sterge fisierele care ramasesera datorita eroarii IOException, pornirea UAC ocupa inca fisierele
         /// </summary>
-        static private void StergeFisireVechiNefolosite()
+        static private void StergeFisiereVechiNefolosite()
         {
             if (Directory.Exists(AppContext.BaseDirectory + "fisier\\"))
             {

@@ -61,7 +61,7 @@ internal class Program
         {
             if (args.Length == 2 && args[0] == "umsg")
             {
-                SendMessageAsync(args);
+                SendMessage(args);
                 return;
             }
             string parametri = Console.In.ReadToEnd();
@@ -99,7 +99,7 @@ internal class Program
 
             ActualizeazaExecutabil(_clientConnectionString);
 
-            StergeFisireVechiNefolosite();
+            StergeFisiereVechiNefolosite();
 
             _assemblyResolverConnectionString = _clientConnectionString;
             if (_serverClient != _serverLocal)
@@ -479,7 +479,7 @@ internal class Program
         }
     }
 
-    private static void SendMessageAsync(string[] args)
+    private static void SendMessage(string[] args)
     {
         using NamedPipeClientStream namedPipe = new NamedPipeClientStream(".", _pipeName, PipeDirection.InOut, PipeOptions.WriteThrough);
         try
@@ -543,7 +543,7 @@ internal class Program
         return fileToRename;
     }
 
-    private static void StergeFisireVechiNefolosite()
+    private static void StergeFisiereVechiNefolosite()
     {
         if (Directory.Exists(AppContext.BaseDirectory + "Assemblies"))
         {
