@@ -71,7 +71,7 @@ namespace Nexus
             label2.Text = Program.AppName;
             comboServere.MouseWheel += new MouseEventHandler(ComboServere_MouseWheel);
 
-            if (isSenior == true)
+            if (isSenior)
             {
                 // Logo CalroDex
                 using Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream($"{nameof(Nexus)}.Imagini.CalroDex 20 gray.ico");
@@ -162,16 +162,16 @@ namespace Nexus
             try
             {
                 // Servere Principal
-                string Adresa, Denumire, Adresa2, Denumire2, Adresa3, Denumire3;
+                string adresa, denumire;
                 string[] result;
 
                 result = ReadSection(fisierIni, "Server");
                 foreach (string linie in result)
                 {
-                    (Adresa, Denumire) = ParseAdresaDenumire(linie);
-                    if (Adresa != string.Empty)
+                    (adresa, denumire) = ParseAdresaDenumire(linie);
+                    if (adresa != string.Empty)
                     {
-                        servers.Add(new Server { Adresa = Adresa, Denumire = Denumire, TipServer = TipServer.Principal });
+                        servers.Add(new Server { Adresa = adresa, Denumire = denumire, TipServer = TipServer.Principal });
                     }
                 }
                 if (servers.Count == 0)
@@ -183,20 +183,20 @@ namespace Nexus
                 result = ReadSection(fisierIni, "ServereOptional");
                 foreach (string linie in result)
                 {
-                    (Adresa2, Denumire2) = ParseAdresaDenumire(linie);
-                    if (Adresa2 != string.Empty)
+                    (adresa, denumire) = ParseAdresaDenumire(linie);
+                    if (adresa != string.Empty)
                     {
-                        servers.Add(new Server { Adresa = Adresa2, Denumire = Denumire2, TipServer = TipServer.Optional });
+                        servers.Add(new Server { Adresa = adresa, Denumire = denumire, TipServer = TipServer.Optional });
                     }
                 }
 
                 // Servere ServConta
-                foreach (string linie in ReadSection(fisierIni, "ServereAccounting").Where(x => x.Contains(";")).ToArray())
+                foreach (string linie in ReadSection(fisierIni, "ServereAccounting").Where(x => x.Contains(";")))
                 {
-                    (Adresa3, Denumire3) = ParseAdresaDenumire(linie);
-                    if (Adresa3 != string.Empty)
+                    (adresa, denumire) = ParseAdresaDenumire(linie);
+                    if (adresa != string.Empty)
                     {
-                        servers.Add(new Server { Adresa = Adresa3, Denumire = Denumire3, TipServer = TipServer.ServConta });
+                        servers.Add(new Server { Adresa = adresa, Denumire = denumire, TipServer = TipServer.ServConta });
                     }
                 }
             }
@@ -285,11 +285,11 @@ namespace Nexus
                         else
                         {
                             // Alt server principal
-                            IOrderedEnumerable<Server> servereOptionale = _servere
+                            IOrderedEnumerable<Server> alteServerePrincipale = _servere
                                 .Where(x => x.TipServer == TipServer.Principal && x != selectedServer)
                                 .OrderBy(x => x == selectedServer ? 0 : 1);
 
-                            foreach (Server server in servereOptionale)
+                            foreach (Server server in alteServerePrincipale)
                             {
                                 if (server.Adresa == "localhost" || server.Adresa == string.Empty)
                                 {
@@ -355,8 +355,8 @@ namespace Nexus
                         }
 
                         // Alt server principal
-                        IEnumerable<Server> servereOptionale2 = _servere.Where(x => x.TipServer == TipServer.Principal);
-                        foreach (Server server in servereOptionale2)
+                        IEnumerable<Server> serverePrincipale = _servere.Where(x => x.TipServer == TipServer.Principal);
+                        foreach (Server server in serverePrincipale)
                         {
                             if (server.Adresa == "localhost" || server.Adresa == string.Empty)
                             {
@@ -407,8 +407,7 @@ namespace Nexus
                 cmd.CommandText = "SELECT dbo.wfUN2FA()";
                 cnn.Open();
                 var tipAutentificare2FA = cmd.ExecuteScalar() as string;
-                if (tipAutentificare2FA is not null &&
-                    tipAutentificare2FA == "Timp")
+                if (tipAutentificare2FA == "Timp")
                 {
                     // Deschidem casetele aferente OTP
                     lblCodOTP.Visible = true;
@@ -477,7 +476,7 @@ namespace Nexus
 
                     cmd.Parameters.Add(new SqlParameter("@aUtilizator", User));
                     cmd.Parameters.Add(new SqlParameter("@aCheie", cheieOtp));
-                    cmd.CommandText = $"INSERT INTO dbo.wCheieOTPBackup VALUES(@aUtilizator,@aCheie)";
+                    cmd.CommandText = "INSERT INTO dbo.wCheieOTPBackup VALUES(@aUtilizator,@aCheie)";
                     cnn.Open();
                     cmd.ExecuteNonQuery();
                 }
@@ -492,7 +491,7 @@ namespace Nexus
             byte[] buffer = new byte[new FileInfo(iniFile).Length];
             int length = GetPrivateProfileSection(section, buffer, buffer.Length, iniFile);
             if (length > 0)
-                rezultat = Encoding.ASCII.GetString(buffer, 0, length - 1).Split('\0').ToArray();
+                rezultat = Encoding.ASCII.GetString(buffer, 0, length - 1).Split('\0');
             return rezultat;
         }
         private void SystemEvents_SessionEnded(object sender, SessionEndedEventArgs e)

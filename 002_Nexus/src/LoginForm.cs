@@ -83,7 +83,7 @@ namespace Nexus
             {
                 intrareUtilizatorLabel.Text = "Autentificare";
                 serverLabel.Text = "Locatia";
-                utilizatorLabel.Text = "Utilizator"; ;
+                utilizatorLabel.Text = "Utilizator";
                 parolaLabel.Text = "Parola";
             }
 
@@ -138,7 +138,7 @@ namespace Nexus
                 }
 
                 //Servere Contabilitate
-                foreach (string line in ReadSection(fisierIni, "Servere Contabilitate").Where(x => x.Contains("\\BDGJ")).ToArray())
+                foreach (string line in ReadSection(fisierIni, "Servere Contabilitate").Where(x => x.Contains("\\BDGJ")))
                 {
                     var (adresa, denumire) = ParseAdresaDenumire(line);
                     if (adresa != string.Empty)
@@ -327,7 +327,7 @@ namespace Nexus
                     cmd.CommandText = "SELECT [valoare] FROM [par] WHERE tip_par = 'UC' AND par ='OTP' AND val_logica = 1";
                     conn.Open();
                     string contine = cmd.ExecuteScalar() as string;
-                    if (contine != null && contine== "1")
+                    if (contine == "1")
                     {
                         lblCodOTP.Visible = true;
                         txtOTP.Visible = true;
@@ -352,7 +352,7 @@ namespace Nexus
                             var otpUri = new OtpUri(OtpType.Totp, cheieOtp, User, "NEXUS", OtpHashMode.Sha1, 6, 30);
                             string otpString = otpUri.ToString();
                             var stream = new MemoryStream();
-                            var cod = new SkiaSharp.QrCode.Image.QrCode(otpString, new Vector2Slim(256, 256), SkiaSharp.SKEncodedImageFormat.Bmp);
+                            var cod = new QrCode(otpString, new Vector2Slim(256, 256), SkiaSharp.SKEncodedImageFormat.Bmp);
                             cod.GenerateImage(stream, true);
                             boxQR.Image =Image.FromStream(stream);
                             lblQR.Visible = true;
@@ -379,7 +379,7 @@ namespace Nexus
             
             #region Verificare OTP
             var otp = new Totp(Base32Encoding.ToBytes(cheieOtp), 30, OtpHashMode.Sha1, 6);
-            if (!otp.VerifyTotp(txtOTP.Text.Trim(), out long timeStepMatched, new VerificationWindow(1, 1)))
+            if (!otp.VerifyTotp(txtOTP.Text.Trim(), out _, new VerificationWindow(1, 1)))
             {
                 _ = MessageBox.Show($"Nu am putut efectua conexiunea pentru utilizatorul \"{User}\" cu serverul [{ServerClient}]!\nVerificati ca aria sa aiba permisiunile necesare,\nla parola trebuie adaugat codul OTP la sfarsit\nsau dupa primele 8 caractere", Program.AppName, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
@@ -452,9 +452,9 @@ namespace Nexus
         }
         private string GetCodLimba()
         {
-            var _path = Path.Combine(Application.StartupPath, "Nexus.a1");
+            var path = Path.Combine(Application.StartupPath, "Nexus.a1");
             var sb = new System.Text.StringBuilder(255);
-            _ = GetPrivateProfileString("Diverse", "Cod limba R-R", "RO", sb, 255, _path);
+            _ = GetPrivateProfileString("Diverse", "Cod limba R-R", "RO", sb, 255, path);
             return sb.ToString().Trim().ToUpper();
         }
         #endregion
