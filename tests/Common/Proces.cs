@@ -145,7 +145,7 @@ namespace Nexus.Tests
         /// <summary>The root of the repository.</summary>
         public static readonly string Radacina = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
 
-        /// <summary>Stores in the stand-in databases a build of the main module or of a program ("001 modul 2.0.0.0").</summary>
+        /// <summary>Stores in the stand-in databases a build of the main module or of a program ("Nexus modul 2.0.0.0").</summary>
         public static void Stocheaza(string ce) => Assert.Equal(string.Empty, Comanda("bash", $"\"{Radacina}/stubs/sqlserver/start\" {ce}"));
 
         /// <summary>Ends the program, and the instance it restarted, if they still run.</summary>

@@ -14,7 +14,7 @@ namespace Nexus.Tests
         [Fact]
         public void ExecutabilNouInBaza_IlInlocuiesteSiRepornesteCuLogarea_SiVersiunea10DupaVersiunea9_DarNuCuNoupdate()
         {
-            Proces.Stocheaza("002 program 9.0.0.0");
+            Proces.Stocheaza("ElveNo program 9.0.0.0");
             try
             {
                 using var proces = new Proces();
@@ -35,7 +35,7 @@ namespace Nexus.Tests
                 Assert.False(File.Exists(Path.Combine(proces.Dosar, "Assemblies", "vechi.dll.old1")));
                 proces.Opreste();
 
-                Proces.Stocheaza("002 program 10.0.0.0");
+                Proces.Stocheaza("ElveNo program 10.0.0.0");
                 proces.Porneste("ElveNo.exe", intrare: Logare);
                 proces.Fereastra(@"^ElveNo .*\| ServerClient=");
                 Assert.Equal(new Version(10, 0, 0, 0), AssemblyName.GetAssemblyName(exe).Version);
@@ -83,7 +83,7 @@ namespace Nexus.Tests
         public void ConstruitCaNexusSenior_DialogulSenior()
         {
             using var proces = new Proces();
-            Assert.Contains("Build succeeded", Proces.Comanda("dotnet", $"build \"{Proces.Radacina}/002_Nexus/ElveNo.csproj\" -c Release -p:Senior=true -o \"{proces.Dosar}\""));
+            Assert.Contains("Build succeeded", Proces.Comanda("dotnet", $"build \"{Proces.Radacina}/ElveNo/ElveNo.csproj\" -c Release -p:Senior=true -o \"{proces.Dosar}\""));
             proces.Porneste("Nexus Senior.exe");
 
             proces.Fereastra("^Intrare utilizator$");

@@ -55,7 +55,7 @@ namespace Nexus.Tests
             Assert.Equal(descarcat, File.GetLastWriteTimeUtc(modul));
             proces.Opreste();
 
-            Proces.Stocheaza("002 modul 2.0.0.0");
+            Proces.Stocheaza("ElveNo modul 2.0.0.0");
             try
             {
                 proces.Porneste("ElveNo.exe", intrare: Logare);

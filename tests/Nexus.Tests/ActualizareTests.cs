@@ -14,7 +14,7 @@ namespace Nexus.Tests
         [Fact]
         public void ExecutabilNouInBaza_IlInlocuiesteSiRepornesteCuLogarea_SiVersiunea10DupaVersiunea9_DarNuCuChangePass()
         {
-            Proces.Stocheaza("001 program 9.0.0.0");
+            Proces.Stocheaza("Nexus program 9.0.0.0");
             try
             {
                 using var proces = new Proces();
@@ -35,7 +35,7 @@ namespace Nexus.Tests
                 Assert.False(File.Exists(Path.Combine(proces.Dosar, "fisier", "vechi.dll_old1")));
                 proces.Opreste();
 
-                Proces.Stocheaza("001 program 10.0.0.0");
+                Proces.Stocheaza("Nexus program 10.0.0.0");
                 proces.Porneste("Nexus.exe", intrare: Logare);
                 proces.Fereastra(@"^MainForm .*\| ServerClient=");
                 Assert.Equal(new Version(10, 0, 0, 0), AssemblyName.GetAssemblyName(exe).Version);
@@ -83,7 +83,7 @@ namespace Nexus.Tests
         public void ConstruitCaNomSenior_DialogulSenior_SiNumeleNomSenior()
         {
             using var proces = new Proces();
-            Assert.Contains("Build succeeded", Proces.Comanda("dotnet", $"build \"{Proces.Radacina}/001_Nexus/Nexus.csproj\" -c Release -p:Senior=true -o \"{proces.Dosar}\""));
+            Assert.Contains("Build succeeded", Proces.Comanda("dotnet", $"build \"{Proces.Radacina}/Nexus/Nexus.csproj\" -c Release -p:Senior=true -o \"{proces.Dosar}\""));
             proces.Porneste("NomSenior.exe");
 
             proces.Autentificare("Autentificare utilizator", "sa", "parola");

@@ -57,7 +57,7 @@ namespace Nexus.Tests
             Assert.Equal(descarcat, File.GetLastWriteTimeUtc(modul));
             proces.Opreste();
 
-            Proces.Stocheaza("001 modul 2.0.0.0");
+            Proces.Stocheaza("Nexus modul 2.0.0.0");
             try
             {
                 proces.Porneste("Nexus.exe", intrare: Logare);
